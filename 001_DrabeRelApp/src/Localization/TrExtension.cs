@@ -16,5 +16,5 @@ public sealed class TrExtension : MarkupExtension
     /// <summary>
     /// Resolved once when the XAML loads, so a later language change does not update this text.
     /// </summary>
-    public override object ProvideValue(IServiceProvider serviceProvider) => Localizer.Current.T(Key);
+    public override object ProvideValue(IServiceProvider serviceProvider) => Localizer.Current.Translate(Key);
 }

@@ -11,7 +11,7 @@ public static class L
     public static string Lang => Localizer.Current.Language;
 
     /// <summary>UI string by key.</summary>
-    public static string T(string key, params object[] args) => Localizer.Current.T(key, args);
+    public static string T(string key, params object[] args) => Localizer.Current.Translate(key, args);
 
     /// <summary>Localized catalog text for the active language.</summary>
     public static string Get(LocalizedText? text) => text?.Get(Lang) ?? string.Empty;

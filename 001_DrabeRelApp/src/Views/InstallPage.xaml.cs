@@ -262,9 +262,9 @@ public partial class InstallPage : UserControl
             }
             catch (Exception ex) // filet de sécurité : un installeur qui plante ne fige pas le reste
             {
-                // Any exception becomes a Failed result, so it is shown and logged like a normal
+                // Any exception becomes an Error result, so it is shown and logged like a normal
                 // result and the loop goes on to the next app.
-                result = new ScriptResult { Status = ScriptStatus.Failed, Key = "error.unexpected", Args = new[] { ex.Message } };
+                result = new ScriptResult { Status = ScriptStatus.Error, Key = "error.unexpected", Args = new[] { ex.Message } };
             }
 
             var message = L.Msg(result.Key, result.Args, result.Text);
@@ -273,9 +273,9 @@ public partial class InstallPage : UserControl
             AppServices.Log.Append(new OperationRecord(
                 DateTimeOffset.Now, "install." + app.Id, name, statusName, message,
                 (long)result.Duration.TotalMilliseconds, AppServices.IsElevated));
-            // Only Success and Info count as done. Every other status, Cancelled included, counts
+            // Only Ok and Info count as done. Every other status, Cancelled included, counts
             // as failed.
-            if (result.Status is ScriptStatus.Success or ScriptStatus.Info)
+            if (result.Status is ScriptStatus.Ok or ScriptStatus.Info)
             {
                 ok++;
             }
@@ -351,7 +351,7 @@ public partial class InstallPage : UserControl
         }
         catch (Exception ex)
         {
-            result = new ScriptResult { Status = ScriptStatus.Failed, Key = "error.unexpected", Args = new[] { ex.Message } };
+            result = new ScriptResult { Status = ScriptStatus.Error, Key = "error.unexpected", Args = new[] { ex.Message } };
         }
 
         var message = L.Msg(result.Key, result.Args, result.Text);

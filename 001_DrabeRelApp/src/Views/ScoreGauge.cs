@@ -22,7 +22,7 @@ public sealed class ScoreGauge : FrameworkElement
 
     private static readonly DependencyProperty SpinProperty =
         DependencyProperty.Register(
-            nameof(Spin), typeof(double), typeof(ScoreGauge),
+            "Spin", typeof(double), typeof(ScoreGauge),
             new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.AffectsRender));
 
     private bool _scanning;

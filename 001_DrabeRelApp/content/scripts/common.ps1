@@ -1,0 +1,40 @@
+# Shared by every script (dot-source it: . "$PSScriptRoot/../common.ps1").
+# Writes the messages that DrabeRel's ScriptRunner reads from standard output: one line each,
+# "##drabe:" followed by one JSON object. Anything else a script prints is shown as raw output.
+# Windows PowerShell 5.1-compatible.
+
+try { [Console]::OutputEncoding = New-Object System.Text.UTF8Encoding $false } catch { }
+
+function Send-Message([hashtable]$Message) {
+    [Console]::Out.WriteLine('##drabe:' + (ConvertTo-Json -InputObject $Message -Compress -Depth 4))
+    [Console]::Out.Flush()
+}
+
+function New-Message([string]$Type, [string]$Key, [string[]]$Arguments, [string]$Text) {
+    if ($null -eq $Arguments) { $Arguments = @() }
+    $message = @{ type = $Type; key = $Key; args = @($Arguments) }
+    if ($Text) { $message.text = $Text }
+    return $message
+}
+
+# Progress: a key with its args, and a percent from 0 to 100 when known.
+function Send-Progress([string]$Key, [string[]]$Arguments = @(), [int]$Percent = -1, [string]$Text) {
+    $message = New-Message 'progress' $Key $Arguments $Text
+    if ($Percent -ge 0) { $message.percent = $Percent }
+    Send-Message $message
+}
+
+# One finding; Status is ok, info, warning or error.
+function Send-Check([string]$Id, [string]$Status, [string]$Key, [string[]]$Arguments = @(), [string]$Text) {
+    $message = New-Message 'check' $Key $Arguments $Text
+    $message.id = $Id
+    $message.status = $Status
+    Send-Message $message
+}
+
+# The outcome; Status is ok, info, warning or error. Send it once, last.
+function Send-Result([string]$Status, [string]$Key, [string[]]$Arguments = @(), [string]$Text) {
+    $message = New-Message 'result' $Key $Arguments $Text
+    $message.status = $Status
+    Send-Message $message
+}
