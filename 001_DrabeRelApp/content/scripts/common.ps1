@@ -38,3 +38,13 @@ function Send-Result([string]$Status, [string]$Key, [string[]]$Arguments = @(), 
     $message.status = $Status
     Send-Message $message
 }
+
+# Prints a tool's output (piped in) as raw lines, leaving out spinner and progress-bar lines.
+function Write-Raw {
+    process {
+        $line = "$_" -split "`r" | Where-Object { $_.Trim() } | Select-Object -Last 1
+        if ($line -and $line.Trim() -notmatch '^[-\\|/]$' -and $line -notmatch '[\u2580-\u259F]') {
+            [Console]::Out.WriteLine($line.TrimEnd())
+        }
+    }
+}
