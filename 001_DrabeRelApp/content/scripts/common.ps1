@@ -48,3 +48,28 @@ function Write-Raw {
         }
     }
 }
+
+# A catalog under content/catalog; when it can't be read, sends an error result with FailKey and exits.
+function Read-Catalog([string]$File, [string]$FailKey) {
+    try {
+        return Get-Content -LiteralPath "$PSScriptRoot/../catalog/$File" -Raw -Encoding UTF8 -ErrorAction Stop | ConvertFrom-Json
+    } catch {
+        Send-Result -Status error -Key $FailKey -Arguments @($_.Exception.Message)
+        exit 1
+    }
+}
+
+# The items whose Id is in -Ids "a,b"; every item when it is empty.
+function Select-ById($Items, [string]$Ids) {
+    $want = @($Ids -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
+    return @($Items | Where-Object { $_ -and ($want.Count -eq 0 -or $want -contains $_.Id) })
+}
+
+# A size in bytes as "12 B", "1.5 KB", "3.2 GB"...
+function Format-Size([double]$Bytes) {
+    $units = @('B', 'KB', 'MB', 'GB', 'TB')
+    $i = 0
+    while ($Bytes -ge 1024 -and $i -lt $units.Count - 1) { $Bytes = $Bytes / 1024; $i++ }
+    if ($i -eq 0) { return ('{0:0} {1}' -f $Bytes, $units[$i]) }
+    return ('{0:0.0} {1}' -f $Bytes, $units[$i])
+}

@@ -5,14 +5,6 @@ param(
 
 . "$PSScriptRoot/../common.ps1"
 
-function Format-Size([double]$Bytes) {
-    $units = @('B', 'KB', 'MB', 'GB', 'TB')
-    $i = 0
-    while ($Bytes -ge 1024 -and $i -lt $units.Count - 1) { $Bytes = $Bytes / 1024; $i++ }
-    if ($i -eq 0) { return ('{0:0} {1}' -f $Bytes, $units[$i]) }
-    return ('{0:0.0} {1}' -f $Bytes, $units[$i])
-}
-
 $hiberfil = Join-Path $env:SystemDrive 'hiberfil.sys'
 
 if ($Mode -eq 'On') {

@@ -7,14 +7,7 @@ param(
 . "$PSScriptRoot/../common.ps1"
 $ErrorActionPreference = 'Stop'
 
-$want = @($Ids -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
-try {
-    $catalog = Get-Content -LiteralPath "$PSScriptRoot/../../catalog/tweaks.json" -Raw -Encoding UTF8 | ConvertFrom-Json
-} catch {
-    Send-Result -Status error -Key 'tweak.catalog_failed' -Arguments @($_.Exception.Message)
-    exit 1
-}
-$tweaks = @($catalog.Tweaks | Where-Object { $_ -and ($want.Count -eq 0 -or $want -contains $_.Id) })
+$tweaks = @(Select-ById (Read-Catalog 'tweaks.json' 'tweak.catalog_failed').Tweaks $Ids)
 
 function Get-RegValue($Path, $Name) {
     try { return (Get-Item -LiteralPath $Path -ErrorAction Stop).GetValue($Name) } catch { return $null }

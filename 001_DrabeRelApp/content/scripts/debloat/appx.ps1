@@ -7,14 +7,7 @@ param(
 . "$PSScriptRoot/../common.ps1"
 $ErrorActionPreference = 'Stop'
 
-$want = @($Ids -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
-try {
-    $catalog = Get-Content -LiteralPath "$PSScriptRoot/../../catalog/appx.json" -Raw -Encoding UTF8 | ConvertFrom-Json
-} catch {
-    Send-Result -Status error -Key 'appx.catalog_failed' -Arguments @($_.Exception.Message)
-    exit 1
-}
-$apps = @($catalog.Apps | Where-Object { $_ -and ($want.Count -eq 0 -or $want -contains $_.Id) })
+$apps = @(Select-ById (Read-Catalog 'appx.json' 'appx.catalog_failed').Apps $Ids)
 $admin = ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole('Administrators')
 
 if ($Mode -eq 'Status') {

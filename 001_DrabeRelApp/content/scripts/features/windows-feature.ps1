@@ -7,14 +7,7 @@ param(
 . "$PSScriptRoot/../common.ps1"
 $ErrorActionPreference = 'Stop'
 
-$want = @($Ids -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
-try {
-    $catalog = Get-Content -LiteralPath "$PSScriptRoot/../../catalog/features.json" -Raw -Encoding UTF8 | ConvertFrom-Json
-} catch {
-    Send-Result -Status error -Key 'feature.catalog_failed' -Arguments @($_.Exception.Message)
-    exit 1
-}
-$features = @($catalog.Features | Where-Object { $_ -and ($want.Count -eq 0 -or $want -contains $_.Id) })
+$features = @(Select-ById (Read-Catalog 'features.json' 'feature.catalog_failed').Features $Ids)
 $admin = ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole('Administrators')
 
 # 'on', 'off', or $null when the feature does not exist. DISM needs admin rights;

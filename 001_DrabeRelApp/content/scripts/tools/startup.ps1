@@ -7,7 +7,6 @@ param(
 . "$PSScriptRoot/../common.ps1"
 $ErrorActionPreference = 'Stop'
 
-$want = @($Ids -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ })
 $approvedBase = 'Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved'
 $appsBase = 'Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData'
 $entries = New-Object System.Collections.ArrayList
@@ -93,7 +92,7 @@ try {
     }
 } catch { }
 
-$selected = @($entries | Where-Object { $want.Count -eq 0 -or $want -contains $_.Id })
+$selected = @(Select-ById $entries $Ids)
 
 if ($Mode -eq 'Status') {
     foreach ($e in $selected) {
