@@ -2,6 +2,19 @@ using DrabeRel.Core.Scripting;
 
 namespace DrabeRel.Core.Tests;
 
+/// <summary>Records what a run reports, for the tests of the runner and the update download.</summary>
+internal sealed class Collect<T> : IProgress<T>
+{
+    public List<T> Items { get; } = [];
+    public void Report(T value)
+    {
+        lock (Items)
+        {
+            Items.Add(value);
+        }
+    }
+}
+
 /// <summary>ScriptRunner through real PowerShell, with probe scripts that use the shipped helper.</summary>
 public class ScriptRunnerTests
 {
@@ -13,18 +26,6 @@ public class ScriptRunnerTests
         Directory.CreateDirectory(Path.Combine(_root, "test"));
         File.WriteAllText(Path.Combine(_root, "test", "probe.ps1"), probe);
         return new ScriptRunner(_root, TestPaths.PowerShell);
-    }
-
-    private sealed class Collect<T> : IProgress<T>
-    {
-        public List<T> Items { get; } = [];
-        public void Report(T value)
-        {
-            lock (Items)
-            {
-                Items.Add(value);
-            }
-        }
     }
 
     [Fact]

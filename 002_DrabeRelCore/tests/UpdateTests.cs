@@ -71,26 +71,20 @@ public class UpdateTests
 
     private static HttpClient Serving(byte[] body) => new(new Server(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }));
 
-    private sealed class Fractions : IProgress<double>
-    {
-        public List<double> Seen { get; } = [];
-        public void Report(double value) => Seen.Add(value);
-    }
-
     [Fact]
     public async Task The_download_streams_to_the_file_and_reports_up_to_one()
     {
         var path = Path.Combine(TestPaths.NewTempFolder(), "DrabeRel.exe.update");
         var update = new UpdateInfo(new Version(2, 0, 0), "", "https://example.test/x.exe", Convert.ToHexString(SHA256.HashData(Payload)).ToLowerInvariant());
-        var progress = new Fractions();
+        var progress = new Collect<double>();
         using var http = Serving(Payload);
 
         await UpdateDownloader.DownloadAsync(http, update, path, progress, CancellationToken.None);
 
         Assert.Equal(Payload, File.ReadAllBytes(path));
-        Assert.Equal(0, progress.Seen.First());
-        Assert.Equal(1, progress.Seen.Last());
-        Assert.Equal(progress.Seen.Order(), progress.Seen);
+        Assert.Equal(0, progress.Items.First());
+        Assert.Equal(1, progress.Items.Last());
+        Assert.Equal(progress.Items.Order(), progress.Items);
     }
 
     [Fact]
@@ -100,7 +94,7 @@ public class UpdateTests
         using var http = Serving(Payload);
         var wrong = new UpdateInfo(new Version(2, 0, 0), "", "https://example.test/x.exe", new string('0', 64));
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => UpdateDownloader.DownloadAsync(http, wrong, path, new Fractions(), CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => UpdateDownloader.DownloadAsync(http, wrong, path, new Collect<double>(), CancellationToken.None));
         Assert.False(File.Exists(path));
 
         using var cts = new CancellationTokenSource();
