@@ -25,7 +25,7 @@ public static class Ui
     /// </summary>
     public static string StatusName(ScriptStatus status) => status switch
     {
-        ScriptStatus.Ok => "ok", ScriptStatus.Warning => "warning", ScriptStatus.Error => "error", _ => "cancelled"
+        ScriptStatus.Ok => "ok", ScriptStatus.Info => "info", ScriptStatus.Warning => "warning", ScriptStatus.Error => "error", _ => "cancelled"
     };
 
     public static Border Badge(string text, string brushKey)

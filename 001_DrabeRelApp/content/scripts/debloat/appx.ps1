@@ -8,7 +8,7 @@ param(
 $ErrorActionPreference = 'Stop'
 
 $apps = @(Select-ById (Read-Catalog 'appx.json' 'appx.catalog_failed').Apps $Ids)
-$admin = ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole('Administrators')
+$admin = ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole([Security.Principal.WindowsBuiltInRole]::Administrator)
 
 if ($Mode -eq 'Status') {
     foreach ($a in $apps) {

@@ -8,7 +8,7 @@ param(
 $ErrorActionPreference = 'Stop'
 
 $features = @(Select-ById (Read-Catalog 'features.json' 'feature.catalog_failed').Features $Ids)
-$admin = ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole('Administrators')
+$admin = ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole([Security.Principal.WindowsBuiltInRole]::Administrator)
 
 # 'on', 'off', or $null when the feature does not exist. DISM needs admin rights;
 # without them the state is read from WMI instead.
