@@ -65,6 +65,23 @@ function Select-ById($Items, [string]$Ids) {
     return @($Items | Where-Object { $_ -and ($want.Count -eq 0 -or $want -contains $_.Id) })
 }
 
+# A Run key value or Startup folder file is disabled when its StartupApproved value's first byte
+# is odd (0x03, as Windows' own Startup settings write it), enabled otherwise.
+function Test-Approved([string]$Path, [string]$Name) {
+    $value = $null
+    try { $value = (Get-Item -LiteralPath $Path -ErrorAction Stop).GetValue($Name) } catch { }
+    return -not ($value -is [byte[]] -and $value.Length -gt 0 -and ($value[0] % 2) -eq 1)
+}
+
+# When any of Total items failed: sends an error result with Key and the args "failed", "total",
+# and exits.
+function Exit-IfFailed([int]$Failed, [int]$Total, [string]$Key) {
+    if ($Failed -gt 0) {
+        Send-Result -Status error -Key $Key -Arguments @("$Failed", "$Total")
+        exit 1
+    }
+}
+
 # A size in bytes as "12 B", "1.5 KB", "3.2 GB"...
 function Format-Size([double]$Bytes) {
     $units = @('B', 'KB', 'MB', 'GB', 'TB')

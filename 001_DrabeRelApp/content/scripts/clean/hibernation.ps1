@@ -7,23 +7,17 @@ param(
 
 $hiberfil = Join-Path $env:SystemDrive 'hiberfil.sys'
 
-if ($Mode -eq 'On') {
-    & powercfg.exe /hibernate on 2>&1 | ForEach-Object { [Console]::Out.WriteLine([string]$_) }
-    if ($LASTEXITCODE -ne 0) {
-        Send-Result -Status error -Key 'hibernate.failed' -Arguments @([string]$LASTEXITCODE)
-        exit 1
-    }
-    Send-Result -Status ok -Key 'hibernate.on'
-    exit 0
+$on = $Mode -eq 'On'
+$size = 0
+if (-not $on) {
+    $file = Get-Item -LiteralPath $hiberfil -Force -ErrorAction SilentlyContinue
+    if ($file) { $size = $file.Length }
 }
 
-$size = 0
-$file = Get-Item -LiteralPath $hiberfil -Force -ErrorAction SilentlyContinue
-if ($file) { $size = $file.Length }
-
-& powercfg.exe /hibernate off 2>&1 | ForEach-Object { [Console]::Out.WriteLine([string]$_) }
+& powercfg.exe /hibernate $(if ($on) { 'on' } else { 'off' }) 2>&1 | Write-Raw
 if ($LASTEXITCODE -ne 0) {
     Send-Result -Status error -Key 'hibernate.failed' -Arguments @([string]$LASTEXITCODE)
     exit 1
 }
-Send-Result -Status ok -Key 'hibernate.off' -Arguments @((Format-Size $size))
+if ($on) { Send-Result -Status ok -Key 'hibernate.on' }
+else { Send-Result -Status ok -Key 'hibernate.off' -Arguments @((Format-Size $size)) }

@@ -138,10 +138,7 @@ foreach ($t in $tweaks) {
     }
 }
 
-if ($failed -gt 0) {
-    Send-Result -Status error -Key 'tweak.result_failed' -Arguments @("$failed", "$($tweaks.Count)")
-    exit 1
-}
+Exit-IfFailed $failed $tweaks.Count 'tweak.result_failed'
 if ($restart) {
     Send-Result -Status ok -Key "tweak.result_ok_$restart" -Arguments @("$($tweaks.Count)")
 } else {

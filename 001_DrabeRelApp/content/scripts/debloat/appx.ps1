@@ -65,10 +65,7 @@ foreach ($a in $apps) {
     }
 }
 
-if ($failed -gt 0) {
-    Send-Result -Status error -Key 'appx.result_failed' -Arguments @("$failed", "$($apps.Count)")
-    exit 1
-}
+Exit-IfFailed $failed $apps.Count 'appx.result_failed'
 if ($skipped -gt 0) {
     Send-Result -Status warning -Key 'appx.result_skipped' -Arguments @("$skipped", "$($apps.Count)")
 } else {

@@ -61,14 +61,8 @@ try {
     Add-Check 'pd' 'info' 'health.read_failed' @('Get-PhysicalDisk', $_.Exception.Message)
 }
 
-# Startup entries: Run keys and Startup folders, less those disabled in StartupApproved
-# (first byte of the value odd = disabled, as Windows' own Startup settings write it).
+# Startup entries: Run keys and Startup folders, less those disabled in StartupApproved.
 Send-Progress -Key 'health.step_startup' -Percent 60
-function Test-Enabled([string]$Approved, [string]$Name) {
-    $value = $null
-    try { $value = (Get-Item -Path $Approved -ErrorAction Stop).GetValue($Name) } catch { }
-    return -not ($value -is [byte[]] -and $value.Length -gt 0 -and ($value[0] % 2) -eq 1)
-}
 try {
     $approvedBase = 'Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved'
     $sources = @(
@@ -81,7 +75,7 @@ try {
     foreach ($s in $sources) {
         try {
             foreach ($name in (Get-Item -Path $s[0] -ErrorAction Stop).GetValueNames()) {
-                if ($name -and (Test-Enabled $s[1] $name)) { $enabled++ }
+                if ($name -and (Test-Approved $s[1] $name)) { $enabled++ }
             }
         } catch { }
     }
@@ -92,7 +86,7 @@ try {
     foreach ($f in $folders) {
         if (-not $f[0] -or -not (Test-Path -LiteralPath $f[0])) { continue }
         foreach ($file in Get-ChildItem -LiteralPath $f[0] -File -ErrorAction SilentlyContinue) {
-            if ($file.Name -ne 'desktop.ini' -and (Test-Enabled $f[1] $file.Name)) { $enabled++ }
+            if ($file.Name -ne 'desktop.ini' -and (Test-Approved $f[1] $file.Name)) { $enabled++ }
         }
     }
     if ($enabled -gt $StartupLimit) {

@@ -69,10 +69,7 @@ foreach ($f in $features) {
     }
 }
 
-if ($failed -gt 0) {
-    Send-Result -Status error -Key 'feature.result_failed' -Arguments @("$failed", "$($features.Count)")
-    exit 1
-}
+Exit-IfFailed $failed $features.Count 'feature.result_failed'
 if ($restart) {
     Send-Result -Status ok -Key 'feature.result_ok_restart' -Arguments @("$($features.Count)")
 } else {

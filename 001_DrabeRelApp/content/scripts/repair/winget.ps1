@@ -30,7 +30,7 @@ if (-not $winget) {
 $exe = $winget.Source
 
 Send-Progress -Key 'repair.winget_resetting' -Percent 40
-& $exe source reset --force 2>&1 | ForEach-Object { [Console]::Out.WriteLine([string]$_) }
+& $exe source reset --force 2>&1 | Write-Raw
 if ($LASTEXITCODE -eq 0) {
     Send-Check -Id 'sources-reset' -Status ok -Key 'repair.winget_sources_reset'
 }
@@ -40,7 +40,7 @@ else {
 }
 
 Send-Progress -Key 'repair.winget_updating' -Percent 70
-& $exe source update 2>&1 | ForEach-Object { [Console]::Out.WriteLine([string]$_) }
+& $exe source update 2>&1 | Write-Raw
 if ($LASTEXITCODE -eq 0) {
     Send-Check -Id 'sources-update' -Status ok -Key 'repair.winget_sources_updated'
 }

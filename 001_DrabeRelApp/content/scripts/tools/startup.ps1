@@ -17,13 +17,6 @@ function Add-Entry($Location, $IdName, $Key, $Name, $Command, $Enabled, $Data) {
     [void]$entries.Add([pscustomobject]@{ Id = $id; Key = $Key; Name = "$Name"; Command = "$Command"; Enabled = $Enabled; Data = $Data })
 }
 
-# Disabled when the StartupApproved value's first byte is odd (0x03), enabled otherwise.
-function Test-Approved($Path, $Name) {
-    $value = $null
-    try { $value = (Get-Item -LiteralPath $Path).GetValue($Name) } catch { }
-    return -not ($value -is [byte[]] -and $value.Length -gt 0 -and ($value[0] % 2) -eq 1)
-}
-
 # 12 bytes: 0x02 (enabled) or 0x03 (disabled), then at offset 4 the FILETIME of the change.
 function Set-Approved($Path, $Name, [bool]$On) {
     $bytes = New-Object byte[] 12
@@ -126,8 +119,5 @@ foreach ($e in $selected) {
     }
 }
 
-if ($failed -gt 0) {
-    Send-Result -Status error -Key 'startup.result_failed' -Arguments @("$failed", "$($selected.Count)")
-    exit 1
-}
+Exit-IfFailed $failed $selected.Count 'startup.result_failed'
 Send-Result -Status ok -Key 'startup.result_ok' -Arguments @("$($selected.Count)")
