@@ -11,7 +11,7 @@ public class ShippedContentTests
 {
     private static string AppAssemblyPath()
     {
-        var bin = Path.Combine(TestPaths.Root, "001_DrabeRelApp", "src", "bin");
+        var bin = Path.Combine(TestPaths.AppSource, "bin");
         return Directory.GetFiles(bin, "DrabeRel.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
@@ -50,8 +50,7 @@ public class ShippedContentTests
 
     /// <summary>Key-shaped literals in the given files, comment lines left out.</summary>
     private static IEnumerable<string> KeyLiterals(string folder, string pattern, string quote) =>
-        Directory.GetFiles(folder, pattern, SearchOption.AllDirectories)
-            .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
+        TestPaths.SourceFiles(folder, pattern)
             .SelectMany(File.ReadLines)
             .Where(line => !line.TrimStart().StartsWith("//") && !line.TrimStart().StartsWith('#'))
             .SelectMany(line => Regex.Matches(line, quote + @"([a-z][a-z0-9]*\.[a-z0-9_.]*[a-z0-9])" + quote).Select(m => m.Groups[1].Value))
@@ -60,11 +59,10 @@ public class ShippedContentTests
     [Fact]
     public void Every_key_the_code_and_the_scripts_use_is_in_both_language_files()
     {
-        var app = Path.Combine(TestPaths.Root, "001_DrabeRelApp", "src");
-        var used = KeyLiterals(app, "*.cs", "\"")
+        var used = KeyLiterals(TestPaths.AppSource, "*.cs", "\"")
             .Concat(KeyLiterals(Path.Combine(TestPaths.Root, "002_DrabeRelCore", "src"), "*.cs", "\""))
             .Concat(KeyLiterals(TestPaths.Scripts, "*.ps1", "'"))
-            .Concat(Directory.GetFiles(app, "*.xaml", SearchOption.AllDirectories)
+            .Concat(TestPaths.SourceFiles(TestPaths.AppSource, "*.xaml")
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\{loc:Tr ([\w.]+)\}").Select(m => m.Groups[1].Value)))
             .ToHashSet();
         // Keys built at run time.

@@ -5,6 +5,8 @@ internal static class TestPaths
 {
     public static string Root { get; } = FindRoot();
 
+    public static string AppSource => Path.Combine(Root, "001_DrabeRelApp", "src");
+
     public static string Content => Path.Combine(Root, "001_DrabeRelApp", "content");
 
     public static string Scripts => Path.Combine(Content, "scripts");
@@ -18,6 +20,11 @@ internal static class TestPaths
             return File.Exists(local) ? local : "pwsh";
         }
     }
+
+    /// <summary>The files under <paramref name="folder"/> that match <paramref name="pattern"/>, build output (obj) left out.</summary>
+    public static IEnumerable<string> SourceFiles(string folder, string pattern) =>
+        Directory.GetFiles(folder, pattern, SearchOption.AllDirectories)
+            .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"));
 
     /// <summary>A new empty folder under the temp folder.</summary>
     public static string NewTempFolder()
