@@ -74,8 +74,11 @@ public partial class DashboardPage : UserControl
         }
         // The update check may finish on a background thread, so the refresh is marshalled to this
         // page's dispatcher.
-        s_onUpdatesDone = () => Dispatcher.Invoke(() => { Render(animate: true); BuildRecent(); });
-        Unloaded += (_, _) => s_onUpdatesDone = null;
+        Action onUpdatesDone = () => Dispatcher.Invoke(() => { Render(animate: true); BuildRecent(); });
+        s_onUpdatesDone = onUpdatesDone;
+        // A newer dashboard sets its callback before this page unloads, so only this page's own
+        // callback is cleared.
+        Unloaded += (_, _) => Interlocked.CompareExchange(ref s_onUpdatesDone, null, onUpdatesDone);
 
         foreach (var panel in AppServices.Tools.Panels.Where(p => p.Quick))
         {
@@ -597,6 +600,9 @@ public partial class DashboardPage : UserControl
         {
             _scanning = false;
             Gauge.IsScanning = false;
+            // Redrawn here so an early return does not leave the headline on "fixing" with the
+            // score and buttons hidden.
+            Render(animate: true);
         }
         // A fresh scan follows the fixes so the score and issues reflect them. An early return
         // skips it.
