@@ -6,7 +6,7 @@ using DrabeRel.Core.Content;
 
 namespace DrabeRel.Core.Tests;
 
-/// <summary>The content under 001_DrabeRelApp/content, as the App embeds, extracts and reads it.</summary>
+/// <summary>The content under DrabeRel.App/content, as the App embeds, extracts and reads it.</summary>
 public class ShippedContentTests
 {
     private static string AppAssemblyPath()
@@ -60,7 +60,7 @@ public class ShippedContentTests
     public void Every_key_the_code_and_the_scripts_use_is_in_both_language_files()
     {
         var used = KeyLiterals(TestPaths.AppSource, "*.cs", "\"")
-            .Concat(KeyLiterals(Path.Combine(TestPaths.Root, "002_DrabeRelCore", "src"), "*.cs", "\""))
+            .Concat(KeyLiterals(Path.Combine(TestPaths.Root, "DrabeRel.Core", "src"), "*.cs", "\""))
             .Concat(KeyLiterals(TestPaths.Scripts, "*.ps1", "'"))
             .Concat(TestPaths.SourceFiles(TestPaths.AppSource, "*.xaml")
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\{loc:Tr ([\w.]+)\}").Select(m => m.Groups[1].Value)))

@@ -5,9 +5,9 @@ internal static class TestPaths
 {
     public static string Root { get; } = FindRoot();
 
-    public static string AppSource => Path.Combine(Root, "001_DrabeRelApp", "src");
+    public static string AppSource => Path.Combine(Root, "DrabeRel.App", "src");
 
-    public static string Content => Path.Combine(Root, "001_DrabeRelApp", "content");
+    public static string Content => Path.Combine(Root, "DrabeRel.App", "content");
 
     public static string Scripts => Path.Combine(Content, "scripts");
 
