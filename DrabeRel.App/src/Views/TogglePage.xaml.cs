@@ -74,7 +74,7 @@ public partial class TogglePage : UserControl
             Script = "debloat/apply-tweak.ps1",
             OfferRestorePoint = true,
             Categories = catalog.Categories
-                .Select(c => new ValueTuple<string, string>(c.Id, L.Get(c.Name)))
+                .Select(c => (c.Id, L.Get(c.Name)))
                 .ToList(),
             Presets = catalog.Presets,
             Items = catalog.Tweaks.Select(t => new ToggleItem(
@@ -245,7 +245,7 @@ public partial class TogglePage : UserControl
         // category is not in the list are not drawn. Without categories, one unlabelled group
         // takes every item.
         var groups = _source.Categories.Count > 0
-            ? _source.Categories.Select(c => ((string?)c.Item1, (string?)c.Item2)).ToList()
+            ? _source.Categories.Select(c => ((string?)c.Key, (string?)c.Label)).ToList()
             : new List<(string?, string?)> { (null, null) };
         foreach (var (groupId, groupLabel) in groups)
         {

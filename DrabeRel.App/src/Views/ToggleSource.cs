@@ -46,8 +46,8 @@ public sealed class ToggleSource
     /// <summary>Ready-made states the page shows as quick buttons (e.g. Gaming).</summary>
     public IReadOnlyList<TweakPreset> Presets { get; init; } = [];
 
-    /// <summary>(Key, translation key) category tabs.</summary>
-    public IReadOnlyList<(string Key, string LabelKey)> Categories { get; init; } = [];
+    /// <summary>(Key, label) category tabs.</summary>
+    public IReadOnlyList<(string Key, string Label)> Categories { get; init; } = [];
 
     /// <summary>Optional mapping from a script check to a toggle item.</summary>
     public Func<CheckItem, ToggleItem>? ItemFromCheck { get; init; }
