@@ -104,7 +104,7 @@ public static class PanelLauncher
         {
             Text = L.Get(panel.Title),
             FontSize = 12.5,
-            Margin = new System.Windows.Thickness(0, 8, 0, 0),
+            Margin = new Thickness(0, 8, 0, 0),
             TextAlignment = TextAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
         });
@@ -114,7 +114,7 @@ public static class PanelLauncher
             Style = Ui.Style("StatCard"),
             Content = inner,
             Width = 132,
-            Margin = new System.Windows.Thickness(0, 0, 10, 10),
+            Margin = new Thickness(0, 0, 10, 10),
             ToolTip = L.Get(panel.Title),
         };
         tile.Click += (_, _) => Open(panel, navigate);

@@ -114,7 +114,7 @@ public static class Ui
             FontSize = 15,
             Width = 28,
             VerticalAlignment = VerticalAlignment.Center,
-            FontFamily = (System.Windows.Media.FontFamily)Application.Current.FindResource("IconFont"),
+            FontFamily = (FontFamily)Application.Current.FindResource("IconFont"),
         });
         panel.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center });
         return panel;

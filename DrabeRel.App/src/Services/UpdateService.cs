@@ -55,7 +55,7 @@ public static class UpdateService
             await UpdateDownloader.DownloadAsync(http, update, partial, progress, cancellationToken);
 
         // Verify that the download really is the version we asked for.
-        var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(partial).ProductVersion;
+        var version = FileVersionInfo.GetVersionInfo(partial).ProductVersion;
         // A file that is unreadable or reports another version is deleted and never swapped in.
         if (!UpdateChecker.TryParseVersion(version, out var parsed) || parsed != update.Version)
         {

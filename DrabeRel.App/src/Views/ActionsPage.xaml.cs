@@ -79,9 +79,7 @@ public partial class ActionsPage : UserControl
         }
         grid.Children.Add(buttons);
 
-        var card = new Border { Style = Ui.Style("Card") };
-        card.Child = grid;
-        return card;
+        return new Border { Style = Ui.Style("Card"), Child = grid };
     }
 
     /// <summary>

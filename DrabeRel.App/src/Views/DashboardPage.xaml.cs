@@ -278,7 +278,7 @@ public partial class DashboardPage : UserControl
         // Fix all is offered only when an automatic fix exists and no scan or fix is running.
         FixAllButton.Visibility = AutoFixes(scan).Count > 0 && !_scanning ? Visibility.Visible : Visibility.Collapsed;
         ScoreCriteria.Visibility = Visibility.Visible;
-        ScoreCriteria.Text = L.T("diag.score_criteria", 15, 5);
+        ScoreCriteria.Text = L.T("diag.score_criteria", HealthScore.ErrorPenalty, HealthScore.WarningPenalty);
 
         foreach (var check in issues)
         {
@@ -328,7 +328,7 @@ public partial class DashboardPage : UserControl
             // failure to launch is ignored.
             Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
         }
     }

@@ -121,7 +121,7 @@ public partial class HardwarePage : UserControl
             }
             // Ties go left, so with equal counts the next card starts the left column; with four
             // groups present they alternate left, right, left, right.
-            var column = (LeftCards.Children.Count <= RightCards.Children.Count) ? LeftCards : RightCards;
+            var column = LeftCards.Children.Count <= RightCards.Children.Count ? LeftCards : RightCards;
             column.Children.Add(BuildCard(group, glyph, items));
         }
     }
@@ -303,7 +303,7 @@ public partial class HardwarePage : UserControl
                     Path.Combine(Environment.SystemDirectory, "msinfo32.exe"))
                 { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             // Nothing to open.
         }

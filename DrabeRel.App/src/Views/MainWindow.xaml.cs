@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         SourceInitialized += (_, _) => ThemeManager.ApplyTitleBar(this);
         Loaded += async (_, _) =>
         {
-            UpdateService.CleanUpAsync();
+            _ = UpdateService.CleanUpAsync();
             var update = await UpdateService.CheckAsync();
             if (update is null) return;
 

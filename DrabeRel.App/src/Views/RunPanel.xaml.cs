@@ -114,7 +114,7 @@ public partial class RunPanel : UserControl
         if (message.Percent is int p && p is >= 0 and <= 100)
         {
             BusyBar.IsIndeterminate = false;
-            BusyBar.Value = message.Percent!.Value;
+            BusyBar.Value = p;
         }
     }
 
@@ -136,7 +136,7 @@ public partial class RunPanel : UserControl
         if (ShowHealthScore && result.Checks.Any(c => c.Status is "ok" or "warning" or "error"))
         {
             ScoreText.Text = L.T("diag.score", HealthScore.Compute(result.Checks)) + "\n" +
-                             L.T("diag.score_criteria", 15, 5);
+                             L.T("diag.score_criteria", HealthScore.ErrorPenalty, HealthScore.WarningPenalty);
             ScoreText.Visibility = Visibility.Visible;
         }
     }

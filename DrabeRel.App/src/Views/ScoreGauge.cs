@@ -50,7 +50,7 @@ public sealed class ScoreGauge : FrameworkElement
                 // angle, and AffectsRender redraws each tick.
                 BeginAnimation(SpinProperty, new DoubleAnimation(0, 360, TimeSpan.FromSeconds(1.1))
                 {
-                    RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever,
+                    RepeatBehavior = RepeatBehavior.Forever,
                 });
             }
             else

@@ -17,7 +17,7 @@ public partial class ToolsPage : UserControl
 
     public ToolsPage(Action<string, string?> navigate)
     {
-        this.InitializeComponent();
+        InitializeComponent();
         _navigate = navigate;
 
         // DNS card state: the apply button is disabled while the panel is busy.
@@ -105,7 +105,7 @@ public partial class ToolsPage : UserControl
         {
             AdaptersPanel.Children.Add(new TextBlock
             {
-                Text = L.Msg(result.Key!, result.Args, result.Text),
+                Text = L.Msg(result.Key, result.Args, result.Text),
                 Style = Ui.Style("Muted"),
             });
         }
