@@ -50,11 +50,11 @@ public partial class DashboardPage : UserControl
     /// </summary>
     private static Action? s_onUpdatesDone;
 
-    private readonly Action<string, string> _navigate;
+    private readonly Action<string, string?> _navigate;
     private CancellationTokenSource? _cts;
     private bool _scanning;
 
-    public DashboardPage(Action<string, string> navigate, string? intent = null)
+    public DashboardPage(Action<string, string?> navigate, string? intent = null)
     {
         InitializeComponent();
         _navigate = navigate;

@@ -8,7 +8,7 @@ namespace DrabeRel.App.Views;
 /// many bundled toggles -> checklist -> declarative script run.
 /// </summary>
 public sealed record ToggleItem(
-    string Id, string Title, string Description, string Risk, string Category, bool NeedsAdmin, string Note, bool CanRevert = true);
+    string Id, string Title, string Description, string Risk, string? Category, bool NeedsAdmin, string? Note, bool CanRevert = true);
 
 /// <summary>
 /// Describes one toggle page; the page turns Items, Presets and Categories into a checklist run
