@@ -16,7 +16,6 @@ namespace DrabeRel.App.Services;
 /// <summary>
 /// Shared state of the app — populated on startup and stable while it runs:
 /// paths, settings, catalogs, localizer, elevation, script runner and log.
-/// Handwritten so <see cref="Version"/> can come from the assembly.
 /// </summary>
 public static class AppServices
 {

@@ -18,8 +18,8 @@ using DrabeRel.Core.Scripting;
 namespace DrabeRel.App.Views;
 
 /// <summary>
-/// Le tableau de bord: l’état de santé du PC en langage clair, le dernier
-/// scan persistant et l’historique des opérations.
+/// The dashboard: the PC's health in plain language, the last saved scan and
+/// the operations history.
 /// </summary>
 public partial class DashboardPage : UserControl
 {
@@ -129,8 +129,8 @@ public partial class DashboardPage : UserControl
             var (key, brush) = score >= 85 ? ("dash.state_great", "AccentBrush")
                 : score >= 60 ? ("dash.state_attention", "WarnBrush") : ("dash.state_problems", "ErrBrush");
             SetHeadline(L.T(key), brush);
-            // While the background update check runs, the subtitle says so, for example "il y a 3
-            // min · vérification…".
+            // While the background update check runs, the subtitle says so, for example "3 min ago ·
+            // Checking updates…".
             var checking = s_updatesRunning ? " · " + L.T("dash.updates_checking") : string.Empty;
             SubText.Text = L.T("dash.last_scan", Ago(scan.Time)) + checking;
         }
@@ -145,14 +145,14 @@ public partial class DashboardPage : UserControl
         Headline.SetResourceReference(TextBlock.ForegroundProperty, brush);
     }
 
-    // --- Cartes « fiches » -------------------------------------------------
+    // --- Cards -------------------------------------------------------------
 
     private void BuildCards(LastScan? scan)
     {
         // Cards are rebuilt from scratch on each Render, so old cards never pile up.
         Cards.Children.Clear();
 
-        // Protection antivirus (relevé au dernier scan).
+        // Antivirus protection (as read at the last scan).
         var av = scan?.Check("av");
         var (avValue, avBrush, avDetail) = av?.Status switch
         {
@@ -164,7 +164,7 @@ public partial class DashboardPage : UserControl
         Cards.Children.Add(StatCard(ShieldIcon(), L.T("dash.protection"), avValue, avBrush, avDetail,
             () => _navigate("diagnose", null)));
 
-        // Espace disque du lecteur système, en direct.
+        // Free space on the system drive, read live.
         var diskValue = "—";
         var diskBrush = "TextBrush";
         var diskDetail = string.Empty;
@@ -234,7 +234,7 @@ public partial class DashboardPage : UserControl
         return button;
     }
 
-    /// <summary>Bouclier, tracé depuis la ressource ShieldGeometry.</summary>
+    /// <summary>Shield, drawn from the ShieldGeometry resource.</summary>
     private static FrameworkElement ShieldIcon()
     {
         var icon = new System.Windows.Shapes.Path
@@ -258,7 +258,7 @@ public partial class DashboardPage : UserControl
         return icon;
     }
 
-    // --- Problèmes à corriger + correction en un clic ----------------------
+    // --- Issues to fix + one-click fix -------------------------------------
 
     private void BuildIssues(LastScan? scan)
     {
@@ -333,7 +333,7 @@ public partial class DashboardPage : UserControl
         }
     }
 
-    // --- Activité récente ---------------------------------------------------
+    // --- Recent activity ---------------------------------------------------
 
     private void BuildRecent()
     {
@@ -373,7 +373,7 @@ public partial class DashboardPage : UserControl
         await ScanAsync();
     }
 
-    // ---- Le diagnostic ----------------------------------------------------
+    // ---- The scan ----------------------------------------------------------
 
     private async Task ScanAsync()
     {
@@ -391,7 +391,6 @@ public partial class DashboardPage : UserControl
         AutomationProperties.SetName(ScanButton, ScanLabel.Text);
         ScoreText.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
 
-        // La vérification Windows Update tourne en parallèle du diagnostic de santé.
         if (!s_updatesRunning)
         {
             // Not awaited: the update check runs alongside the health scan and, if already
@@ -412,7 +411,7 @@ public partial class DashboardPage : UserControl
                 var checks = health.Checks.ToList();
                 var enabled = checks.FirstOrDefault(c => c.Id == "startup")?.Args.FirstOrDefault();
 
-                // Réglages de confidentialité du préréglage « basic » encore à appliquer.
+                // Privacy settings of the "basic" preset still to apply.
                 if (tweaks.Status != ScriptStatus.Error)
                 {
                     var privacy = AppServices.Tweaks.Presets.FirstOrDefault(p => p.Id == "basic")?.Ids
@@ -432,7 +431,7 @@ public partial class DashboardPage : UserControl
                     ScoreHistory = s_scan?.ScoreHistory ?? new(),
                 };
 
-                // Si la vérification Windows Update a déjà fini, son résultat est repris tout de suite.
+                // If the Windows Update check has already finished, its result is applied at once.
                 if (!s_updatesRunning && s_updatesResult is not null)
                 {
                     ApplyUpdates(scan, s_updatesResult);
@@ -446,7 +445,7 @@ public partial class DashboardPage : UserControl
         {
             _scanning = false;
             Gauge.IsScanning = false;
-            // La jauge repart de zéro puis s’anime vers le score courant.
+            // The gauge starts again from zero and animates to the current score.
             Gauge.Value = 0;
             Render(animate: true);
         }
@@ -455,7 +454,7 @@ public partial class DashboardPage : UserControl
         {
             // Logging waits for the update result so the logged score includes updates. Whichever
             // finishes last, this scan or CheckUpdatesAsync, calls LogScan.
-            s_pendingLog = sw; // persisté quand Windows Update aura fini
+            s_pendingLog = sw;
             if (!s_updatesRunning)
             {
                 LogScan();
@@ -465,8 +464,8 @@ public partial class DashboardPage : UserControl
     }
 
     /// <summary>
-    /// Ajoute l’opération « dashboard.scan » au journal avec le score du dernier
-    /// scan, et enregistre ce score dans l’historique.
+    /// Appends the "dashboard.scan" operation to the log with the last scan's
+    /// score, and records that score in the score history.
     /// </summary>
     private static void LogScan()
     {
@@ -488,9 +487,9 @@ public partial class DashboardPage : UserControl
         s_pendingLog = null;
     }
 
-    // ---- Correction en un clic --------------------------------------------
+    // ---- One-click fix ----------------------------------------------------
 
-    /// <summary>Les correctifs associés aux problèmes du dernier scan (label + action).</summary>
+    /// <summary>The fixes for the last scan's issues (label + action).</summary>
     private static List<(string Label, string Action)> AutoFixes(LastScan? scan)
     {
         var fixes = new List<(string, string)>();
@@ -541,7 +540,7 @@ public partial class DashboardPage : UserControl
             return;
         }
 
-        // Une barre de progression globale (0-100 %) à la place de jauge.
+        // One overall progress (0-100 %) in place of the gauge.
         _scanning = true;
         FixAllButton.Visibility = Visibility.Collapsed;
         Gauge.BeginAnimation(ScoreGauge.ValueProperty, null);
@@ -609,7 +608,7 @@ public partial class DashboardPage : UserControl
         await ScanAsync();
     }
 
-    // ---- Scripts utilitaires ----------------------------------------------
+    // ---- Script helpers ---------------------------------------------------
 
     private static async Task<ScriptResult> RunLoggedAsync(string script, Dictionary<string, string> args, string historyId, string title)
     {
@@ -619,7 +618,7 @@ public partial class DashboardPage : UserControl
         return result;
     }
 
-    /// <summary>Exécute un script sans rien écrire dans le journal d’activité.</summary>
+    /// <summary>Runs a script without writing anything to the operations log.</summary>
     private static async Task<ScriptResult> RunQuietAsync(string script, Dictionary<string, string> args, CancellationToken token)
     {
         try
@@ -633,7 +632,7 @@ public partial class DashboardPage : UserControl
         }
     }
 
-    // ---- Rapport client ---------------------------------------------------
+    // ---- Client report ----------------------------------------------------
 
     private async void OnReport(object sender, RoutedEventArgs e)
     {
@@ -665,8 +664,8 @@ public partial class DashboardPage : UserControl
         ReportButton.Content = L.T("report.generating");
         try
         {
-            // Le dernier scan ne persiste pas les détails matériel: les
-            // inventaires sont relus à la demande.
+            // The last scan does not keep hardware details: the
+            // inventories are read again on demand.
             var inventories = await RunQuietAsync("diagnose/hardware.ps1", new Dictionary<string, string>(), CancellationToken.None);
             // The first check whose id starts with "board" supplies the machine model added after
             // the machine name.
@@ -726,8 +725,8 @@ public partial class DashboardPage : UserControl
     // ---- Windows Update ---------------------------------------------------
 
     /// <summary>
-    /// Lance diagnose/windows-update.ps1 en arrière-plan, conserve le résultat
-    /// dans s_updatesResult et l’applique au dernier scan s’il existe.
+    /// Runs diagnose/windows-update.ps1 in the background, keeps the result
+    /// in s_updatesResult and applies it to the last scan if there is one.
     /// </summary>
     private static async Task CheckUpdatesAsync()
     {
@@ -749,8 +748,8 @@ public partial class DashboardPage : UserControl
     }
 
     /// <summary>
-    /// Reporte le résultat de Windows Update dans le scan: PendingUpdates, UpdatesFailed
-    /// et la vérification « updates » dans Checks.
+    /// Carries the Windows Update result into the scan: PendingUpdates, UpdatesFailed
+    /// and the "updates" check in Checks.
     /// </summary>
     private static void ApplyUpdates(LastScan scan, ScriptResult updates)
     {

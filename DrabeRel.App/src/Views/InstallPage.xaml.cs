@@ -12,7 +12,7 @@ public partial class InstallPage : UserControl
     private CancellationTokenSource? _cts;
     private bool _busy;
 
-    // Chaque section : son titre (pour le filtre de recherche) + ses tuiles.
+    // Each section: its header (for the search filter) + its tiles.
     private readonly List<Section> _sections = [];
     private sealed record Section(TextBlock Header, WrapPanel Panel, List<Tile> Tiles);
     private sealed record Tile(AppEntry App, CheckBox Box, Border Card);
@@ -29,7 +29,7 @@ public partial class InstallPage : UserControl
     /// </summary>
     private IEnumerable<Tile> AllTiles => _sections.SelectMany(s => s.Tiles);
 
-    // ----- Construction de la grille -----
+    // ----- Building the grid -----
 
     private void Build(IReadOnlyCollection<string> preselected)
     {
@@ -187,7 +187,7 @@ public partial class InstallPage : UserControl
             return;
         }
 
-        // Élévation explicite si besoin.
+        // Explicit elevation when needed.
         if (selected.Any(a => a.RequiresAdmin) && !AppServices.IsElevated)
         {
             // Yes restarts the app elevated with the selected ids and leaves this page, Cancel
@@ -231,7 +231,6 @@ public partial class InstallPage : UserControl
             // failures without running, and the remaining apps still install.
             if (app.RequiresAdmin && !AppServices.IsElevated)
             {
-                // Si l'utilisateur a refusé l'élévation, on saute proprement.
                 failed++;
                 ResultsPanel.Children.Add(Ui.StatusRow("error", L.T("install.skipped_admin", name)));
                 continue;
@@ -260,7 +259,7 @@ public partial class InstallPage : UserControl
                     new Progress<string>(line => Ui.AppendOutput(OutputBox, line)),
                     _cts.Token);
             }
-            catch (Exception ex) // filet de sécurité : un installeur qui plante ne fige pas le reste
+            catch (Exception ex)
             {
                 // Any exception becomes an Error result, so it is shown and logged like a normal
                 // result and the loop goes on to the next app.
@@ -358,7 +357,7 @@ public partial class InstallPage : UserControl
         var statusName = Ui.StatusName(result.Status);
         ResultsPanel.Children.Add(Ui.StatusRow(statusName, message));
         // Only the Upgrade mode is written to history, because List changes nothing.
-        if (mode == "Upgrade") // le "list" ne change rien : inutile de l'écrire dans l'historique
+        if (mode == "Upgrade")
         {
             AppServices.Log.Append(new OperationRecord(
                 DateTimeOffset.Now, "install.upgrade-all", title, statusName, message,
@@ -371,18 +370,17 @@ public partial class InstallPage : UserControl
         SetBusy(false);
     }
 
-    /// <summary>Construit le script + les arguments pour une app, selon sa source.</summary>
+    /// <summary>Builds the script + arguments for an app, according to its source.</summary>
     private static (string Script, Dictionary<string, string> Args) BuildRequest(AppEntry app)
     {
         // A dedicated script takes precedence over every package source. Its declared args are
         // copied, so the catalogue entry's dictionary is not modified.
         if (!string.IsNullOrWhiteSpace(app.Script))
         {
-            // Script dédié : on passe les arguments déclarés tels quels.
             return (app.Script, new Dictionary<string, string>(app.Args));
         }
 
-        // Installation générique à plusieurs sources (install/install-app.ps1).
+        // Generic install from several sources (install/install-app.ps1).
         var args = new Dictionary<string, string> { ["Name"] = L.Get(app.Name) };
         // Blank values are left out, so the generic script receives only the sources this app
         // actually declares.

@@ -4,7 +4,7 @@ using DrabeRel.Core.Scripting;
 namespace DrabeRel.App.Views;
 
 /// <summary>
-/// Configuration for a generic toggle page (Advanced / Interface / Debloating):
+/// One item of a generic toggle page (Tweaks / Debloat / Features / Startup):
 /// many bundled toggles -> checklist -> declarative script run.
 /// </summary>
 public sealed record ToggleItem(
@@ -16,10 +16,10 @@ public sealed record ToggleItem(
 /// </summary>
 public sealed class ToggleSource
 {
-    /// <summary>Tile page name the items come from (e.g. "Advanced").</summary>
+    /// <summary>Page id the items come from (e.g. "tweaks").</summary>
     public required string Page { get; init; }
 
-    /// <summary>Bundled declarative script (e.g. "advanced.json").</summary>
+    /// <summary>Bundled script the page runs (e.g. "debloat/apply-tweak.ps1").</summary>
     public required string Script { get; init; }
 
     public IReadOnlyList<ToggleItem> Items { get; init; } = [];

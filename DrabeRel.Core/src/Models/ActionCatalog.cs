@@ -1,8 +1,8 @@
 namespace DrabeRel.Core.Models;
 
 /// <summary>
-/// Declarative action catalog: each entry is a PowerShell script (under scripts/, relative to the
-/// repository root) with optional parameter combos. The engine runs the file with the resolved args.
+/// Declarative action catalog: each entry is a PowerShell script (relative to the content's
+/// scripts/ folder) with optional parameter combos. The engine runs the file with the resolved args.
 /// </summary>
 public sealed class ActionCatalog
 {
@@ -17,7 +17,7 @@ public sealed class ActionDef
     public LocalizedText Title { get; set; } = [];
     public LocalizedText Description { get; set; } = [];
 
-    /// <summary>Script path relative to the repository root (e.g. "scripts/clean/Clear-SystemTemp.ps1").</summary>
+    /// <summary>Script path relative to the scripts folder (e.g. "clean/temp.ps1").</summary>
     public string Script { get; set; } = string.Empty;
 
     public Dictionary<string, string> Args { get; set; } = [];

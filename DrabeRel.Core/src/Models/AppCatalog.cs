@@ -49,7 +49,7 @@ public sealed class AppEntry
     public Dictionary<string, string> Args { get; set; } = [];
 
     /// <summary>
-    /// Path to a PowerShell file under scripts/, relative to the repository root. When set, the engine
+    /// Path to a PowerShell file relative to the scripts folder. When set, the engine
     /// runs this installer script (with its `Args` as parameters) instead of a package-manager install.
     /// </summary>
     public string? Script { get; set; }

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace DrabeRel.Core.Models;
 
 /// <summary>
-/// Declarative tweak catalog: each entry is a PowerShell script (under scripts/, relative to the
-/// repository root) with optional parameter combos. The engine runs the file with the resolved
+/// Declarative tweak catalog: each entry is a PowerShell script (relative to the content's
+/// scripts/ folder) with optional parameter combos. The engine runs the file with the resolved
 /// parameters; presets group tweaks.
 /// </summary>
 public sealed class TweakCatalog
@@ -45,7 +45,7 @@ public sealed class TweakDef
     public LocalizedText Title { get; set; } = [];
     public LocalizedText Description { get; set; } = [];
 
-    /// <summary>Script path relative to the repository root (e.g. "scripts/telemetry/Disable-TelemetryServices.ps1").</summary>
+    /// <summary>Script path relative to the scripts folder, run by debloat/apply-tweak.ps1.</summary>
     public string? Script { get; set; }
 
     /// <summary>Undo script; when set, rollback runs it (with original params) instead of a generic reverse.</summary>
