@@ -109,33 +109,33 @@ public partial class MainWindow : Window
         _navigating = true;
         try
         {
-        // An unknown id, such as a bad startup option, falls back to the dashboard instead of
-        // reaching the ActionsPage default arm.
-        if (Pages.All(p => p.Id != id)) id = "dashboard";
-        _current = id;
+            // An unknown id, such as a bad startup option, falls back to the dashboard instead of
+            // reaching the ActionsPage default arm.
+            if (Pages.All(p => p.Id != id)) id = "dashboard";
+            _current = id;
 
-        foreach (var child in NavPanel.Children)
-            if (child is RadioButton rb) rb.IsChecked = (string)rb.Tag == id;
+            foreach (var child in NavPanel.Children)
+                if (child is RadioButton rb) rb.IsChecked = (string)rb.Tag == id;
 
-        // Consume the pending app selection here: the Install page is (re)created by this
-        // navigation, so selections have to reach it before PageHost.Content is assigned.
-        var apps = _options.SelectedApps.ToList();
-        _options.SelectedApps.Clear();
+            // Consume the pending app selection here: the Install page is (re)created by this
+            // navigation, so selections have to reach it before PageHost.Content is assigned.
+            var apps = _options.SelectedApps.ToList();
+            _options.SelectedApps.Clear();
 
-        PageHost.Content = id switch
-        {
-            "dashboard" => new DashboardPage(Navigate, preset),
-            "install" => new InstallPage(apps),
-            "tweaks" => TogglePage.ForTweaks(preset),
-            "debloat" => TogglePage.ForDebloat(),
-            "features" => TogglePage.ForFeatures(),
-            "startup" => TogglePage.ForStartup(),
-            "tools" => new ToolsPage(Navigate),
-            "hardware" => new HardwarePage(),
-            "history" => new HistoryPage(),
-            "settings" => new SettingsPage(this),
-            _ => new ActionsPage(id)
-        };
+            PageHost.Content = id switch
+            {
+                "dashboard" => new DashboardPage(Navigate, preset),
+                "install" => new InstallPage(apps),
+                "tweaks" => TogglePage.ForTweaks(preset),
+                "debloat" => TogglePage.ForDebloat(),
+                "features" => TogglePage.ForFeatures(),
+                "startup" => TogglePage.ForStartup(),
+                "tools" => new ToolsPage(Navigate),
+                "hardware" => new HardwarePage(),
+                "history" => new HistoryPage(),
+                "settings" => new SettingsPage(this),
+                _ => new ActionsPage(id)
+            };
         }
         finally
         {
