@@ -1,4 +1,3 @@
-using System.Text.Json;
 using DrabeRel.Core.Catalog;
 using DrabeRel.Core.Models;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using DrabeRel.Core.Localization;
 using DrabeRel.Core.Scripting;
 
 namespace DrabeRel.App.Services;

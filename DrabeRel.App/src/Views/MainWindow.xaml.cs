@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using DrabeRel.App.Services;
-using DrabeRel.Core.Models;
 using DrabeRel.Core.Updates;
 
 namespace DrabeRel.App.Views;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using System.Windows.Input;
 using DrabeRel.App.Services;
 using DrabeRel.Core.Scripting;
 

@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.Versioning;
 
 namespace DrabeRel.Core.Content;
 

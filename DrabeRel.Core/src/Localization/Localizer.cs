@@ -106,7 +106,7 @@ public sealed class Localizer
         }
 
         // A blank fallback is treated as absent; with no key either the result is an empty string.
-        return !string.IsNullOrWhiteSpace(fallbackText) ? fallbackText! : (key ?? string.Empty);
+        return !string.IsNullOrWhiteSpace(fallbackText) ? fallbackText : (key ?? string.Empty);
     }
 
     /// <summary>All keys loaded for <paramref name="language"/>.</summary>

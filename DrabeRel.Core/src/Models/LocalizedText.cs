@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace DrabeRel.Core.Models;
 
 /// <summary>A catalog string displayed in multiple languages, keyed by BCP-47 code (e.g. "en-US").</summary>
